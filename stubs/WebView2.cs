@@ -138,30 +138,25 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.FromResult(0);
         }
 
-        // Shows the page's text, scripts and styles left out, with each link in place; a link's
-        // data is its absolute address and whether it asks for a new window.
+        // Shows the page's text, without scripts and styles, with each link in place; a link's data
+        // is its absolute address and whether it asks for a new window.
         internal void ShowPage(string html)
         {
-            html = Regex.Replace(html, @"<(script|style)\b.*?</\1\s*>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            RegexOptions options = RegexOptions.Singleline | RegexOptions.IgnoreCase;
+            html = Regex.Replace(html, @"<(script|style)\b.*?</\1\s*>", "", options);
             StringBuilder text = new StringBuilder();
             List<LinkLabel.Link> links = new List<LinkLabel.Link>();
             int at = 0;
-            foreach (Match m in Regex.Matches(html, @"<a\b([^>]*)>(.*?)</a\s*>|<(/?)(\w*)[^>]*>", RegexOptions.Singleline | RegexOptions.IgnoreCase))
+            foreach (Match m in Regex.Matches(html, @"<a\b([^>]*)>(.*?)</a\s*>|<[^>]*>", options))
             {
                 text.Append(Plain(html.Substring(at, m.Index - at)));
                 at = m.Index + m.Length;
-                if (!m.Groups[1].Success)
-                {
-                    if (Regex.IsMatch(m.Groups[4].Value, @"^(br|p|div|li|tr|h\d|title)$", RegexOptions.IgnoreCase)) text.Append("\n");
-                    continue;
-                }
                 string label = Plain(Regex.Replace(m.Groups[2].Value, "<[^>]*>", ""));
-                Match href = Regex.Match(m.Groups[1].Value, @"href\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+)", RegexOptions.IgnoreCase);
-                if (href.Success && label.Trim().Length > 0)
+                Match href = Regex.Match(m.Groups[1].Value, @"href\s*=\s*[""']?([^""'\s>]*)", options);
+                if (href.Success)
                 {
-                    string target = new Uri(Source, WebUtility.HtmlDecode(href.Groups[1].Value.Trim('"', '\''))).AbsoluteUri;
-                    bool blank = Regex.IsMatch(m.Groups[1].Value, @"target\s*=\s*[""']?_blank", RegexOptions.IgnoreCase);
-                    links.Add(new LinkLabel.Link(text.Length, label.Length, new string[] { target, blank ? "_blank" : null }));
+                    string[] link = { new Uri(Source, WebUtility.HtmlDecode(href.Groups[1].Value)).AbsoluteUri, Regex.IsMatch(m.Groups[1].Value, @"target\s*=\s*[""']?_blank", options) ? "_blank" : null };
+                    links.Add(new LinkLabel.Link(text.Length, label.Length, link));
                 }
                 text.Append(label);
             }
