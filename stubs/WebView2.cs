@@ -120,7 +120,7 @@ namespace Microsoft.Web.WebView2.WinForms
         public WebView2()
         {
             page.Dock = DockStyle.Fill;
-            page.Padding = new Padding(12);
+            page.UseMnemonic = false;
             page.LinkClicked += delegate(object sender, LinkLabelLinkClickedEventArgs e)
             {
                 string[] link = (string[])e.Link.LinkData;
@@ -138,19 +138,21 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.FromResult(0);
         }
 
-        // Shows the page's text, without scripts and styles, with each link in place; a link's data
-        // is its absolute address and whether it asks for a new window.
+        // Shows the page's text, without its head, scripts and styles, a line for each block, with
+        // each link in place; a link's data is its absolute address and whether it asks for a new
+        // window.
         internal void ShowPage(string html)
         {
             RegexOptions options = RegexOptions.Singleline | RegexOptions.IgnoreCase;
-            html = Regex.Replace(html, @"<(script|style)\b.*?</\1\s*>", "", options);
+            html = Regex.Replace(html, @"<(head|script|style)\b.*?</\1\s*>", "", options);
             StringBuilder text = new StringBuilder();
             List<LinkLabel.Link> links = new List<LinkLabel.Link>();
             int at = 0;
-            foreach (Match m in Regex.Matches(html, @"<a\b([^>]*)>(.*?)</a\s*>|<[^>]*>", options))
+            foreach (Match m in Regex.Matches(html, @"<a\b([^>]*)>(.*?)</a\s*>|</?(\w*)[^>]*>", options))
             {
                 text.Append(Plain(html.Substring(at, m.Index - at)));
                 at = m.Index + m.Length;
+                if (Regex.IsMatch(m.Groups[3].Value, @"^(br|p|div|li|tr|h\d)$", options)) text.Append('\n');
                 string label = Plain(Regex.Replace(m.Groups[2].Value, "<[^>]*>", ""));
                 Match href = Regex.Match(m.Groups[1].Value, @"href\s*=\s*[""']?([^""'\s>]*)", options);
                 if (href.Success)
