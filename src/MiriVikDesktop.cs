@@ -222,6 +222,9 @@ internal sealed class MiriVikDesktop : Form
 
 internal static class IconFactory
 {
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr handle);
+
     public static Icon Create(bool teacher)
     {
         Bitmap bmp = new Bitmap(64, 64);
@@ -247,10 +250,15 @@ internal static class IconFactory
                 g.DrawString("</>", font, br, new RectangleF(16, 23, 32, 19), sf);
             }
         }
-        using (Icon icon = Icon.FromHandle(bmp.GetHicon()))
+        IntPtr hicon = bmp.GetHicon();
+        bmp.Dispose();
+        using (Icon icon = Icon.FromHandle(hicon))
         {
-            // The clone can outlive the wrapper from FromHandle, which the using block disposes.
-            return (Icon)icon.Clone();
+            // The clone copies the image, so it outlives both the wrapper from FromHandle, which
+            // the using block disposes, and the handle from GetHicon, which that wrapper never frees.
+            Icon clone = (Icon)icon.Clone();
+            try { DestroyIcon(hicon); } catch { }
+            return clone;
         }
     }
 }
