@@ -186,7 +186,7 @@ internal sealed class MiriVikDesktop : Form
                 {
                     // Reads the host from the page actually loaded, which after redirects may
                     // differ from appUrl.
-                    status.Text = (role == "teacher" ? "教师端" : "学生端") + "已连接 · " + new Uri(browser.Source.ToString()).Host;
+                    status.Text = (role == "teacher" ? "教师端" : "学生端") + "已连接 · " + browser.Source.Host;
                     status.ForeColor = Color.FromArgb(45, 106, 79);
                 }
                 else
